@@ -48,8 +48,8 @@ namespace Device.RingCentral
         } = new AsyncLocked<ConnectionObject>();
 
         /// <summary>
-        /// Subscribes to this extension's detailed presence and to all telephony sessions on the
-        /// account. Returns false instead of throwing on a REST error.
+        /// Subscribes to this extension's detailed presence, to its own telephony sessions and to all
+        /// telephony sessions on the account. Returns false instead of throwing on a REST error.
         /// </summary>
         public Task MonitorMe()
         {
@@ -60,6 +60,7 @@ namespace Device.RingCentral
                     await r.WsExtension.Subscribe(new[]
                     {
                         $"/restapi/v1.0/account/~/extension/~/presence?detailedTelephonyState=true&sipData=true",
+                        $"/restapi/v1.0/account/~/extension/~/telephony/sessions",
                         $"/restapi/v1.0/account/~/telephony/sessions"
                     }, (str) => {
                         ParseSubscription(r, str);
@@ -763,9 +764,9 @@ namespace Device.RingCentral
 
             /// <summary>
             /// Finds the device taking part in the session from the detailed active-call list. The
-            /// first leg with a from device wins, then a to device, then a RingOut leg. A device
-            /// not among the configured endpoints maps to RingCentralDeviceId. Any error gives
-            /// null.
+            /// first leg with a from device wins, then a to device, then a RingOut leg, which maps to
+            /// the "RingOut:" endpoint. A device not among the configured endpoints maps to
+            /// RingCentralDeviceId. Any error gives null.
             /// </summary>
             private async Task<string> GetAorFromCall(ConnectionObject r, string telephonySessionId)
             {
@@ -794,7 +795,7 @@ namespace Device.RingCentral
 
                                 if (leg.internalType == "RingOut")
                                 {
-                                    aor = "RingOut";
+                                    aor = Device.EndPointIds.FirstOrDefault(e => e.StartsWith("RingOut:")) ?? "RingOut";
                                     break;
                                 }
                             }
