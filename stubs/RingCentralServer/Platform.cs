@@ -163,7 +163,8 @@ namespace RingCentralServer
             app.MapPost(acc + "/telephony/call-out", (HttpContext c, JsonElement body) => Locked(() =>
             {
                 var device = Str(body, "from", "deviceId");
-                var s = Start(Me(c), device, null, Str(body, "to", "extensionNumber") ?? Str(body, "to", "phoneNumber"));
+                if (Me(c).Devices.All(d => d.Id != device)) return Results.BadRequest(new { message = "Unknown device " + device });
+                var s = Start(Me(c), device, null, Str(body, "to", "extensionNumber"), Str(body, "to", "phoneNumber"));
                 return Results.Json(new { session = new { id = s.Id } });
             }));
             app.MapPost(acc + "/extension/{e}/ring-out", (HttpContext c, JsonElement body) => Locked(() =>
@@ -172,7 +173,8 @@ namespace RingCentralServer
                 var from = Str(body, "from", "phoneNumber") ?? "";
                 var caller = from.Contains('*') ? Exts.FirstOrDefault(x => x.ExtensionNumber == from[(from.IndexOf('*') + 1)..]) : Me(c);
                 if (caller == null) return Results.BadRequest(new { message = "Unknown extension " + from });
-                var s = Start(caller, null, "RingOut", Str(body, "to", "phoneNumber"));
+                var to = Str(body, "to", "phoneNumber");
+                var s = Start(caller, null, "RingOut", to, to);
                 return Results.Json(new { id = s.Id, status = new { callStatus = "InProgress" } });
             }));
             app.MapDelete(acc + "/telephony/sessions/{s}", (string s) => Locked(() =>
@@ -206,9 +208,9 @@ namespace RingCentralServer
 
         private Ext Find(HttpContext c, string id) => id == "~" ? Me(c) : Exts.FirstOrDefault(x => x.Id.ToString() == id);
 
-        /// <summary>The extension that a number reaches: its extension number, business phone or a device's line.</summary>
-        private Ext Reach(string number) => number == null ? null : Exts.FirstOrDefault(x =>
-            x.ExtensionNumber == number || x.BusinessPhone == number || x.Devices.Any(d => d.PhoneNumber == number));
+        /// <summary>The extension reached by its extension number, or by a phone number: its business phone or a device's line.</summary>
+        private Ext Reach(string ext, string phone) => Exts.FirstOrDefault(x =>
+            ext != null && x.ExtensionNumber == ext || phone != null && (x.BusinessPhone == phone || x.Devices.Any(d => d.PhoneNumber == phone)));
 
         private static Caller CallerOf(Ext x, string device) =>
             new(x.Devices.FirstOrDefault(d => d.Id == device)?.PhoneNumber ?? x.BusinessPhone, x.ExtensionNumber, x.Name);
@@ -246,10 +248,10 @@ namespace RingCentralServer
         }
 
         /// <summary>A new session: the caller's party at Proceeding, and an extension reached by the number at Setup.</summary>
-        private Session Start(Ext caller, string device, string internalType, string number)
+        private Session Start(Ext caller, string device, string internalType, string ext, string phone)
         {
-            var callee = Reach(number);
-            var to = callee != null ? CallerOf(callee, null) : new Caller(number, null, null);
+            var callee = Reach(ext, phone);
+            var to = callee != null ? CallerOf(callee, null) : new Caller(phone ?? ext, null, null);
             var from = CallerOf(caller, device);
             var s = new Session { Id = NextId("s-") };
             Sessions.Add(s);
@@ -305,10 +307,9 @@ namespace RingCentralServer
                     Set(s, p, "Answered");
                     break;
                 case "transfer":
-                    var number = Str(body, "phoneNumber") ?? Str(body, "extensionNumber");
                     var other = s.Parties.FirstOrDefault(x => x != p);
                     Disconnect(s, p, true);
-                    if (Reach(number) is Ext target && other != null)
+                    if (Reach(Str(body, "extensionNumber"), Str(body, "phoneNumber")) is Ext target && other != null)
                         Add(s, new Party { Ext = target, Direction = "Inbound", Status = "Setup", From = other.Direction == "Outbound" ? other.From : other.To, To = CallerOf(target, null) });
                     break;
                 case "bridge":
