@@ -32,14 +32,14 @@ namespace RingCentral
         private readonly string _clientSecret;
         private readonly List<WebSocketExtension> _extensions = new List<WebSocketExtension>();
 
+        private readonly Uri _server;
         public TokenInfo token;
-        public readonly Uri server;
 
         public RestClient(string clientId, string clientSecret, string server, string appName, string appVersion)
         {
             _clientId = clientId;
             _clientSecret = clientSecret;
-            this.server = new Uri(server);
+            _server = new Uri(server);
         }
 
         public RestapiPath Restapi(string version = "v1.0") => new RestapiPath(this, "/restapi/" + version);
@@ -82,7 +82,7 @@ namespace RingCentral
 
         internal async Task<T> Send<T>(HttpMethod method, string path, HttpContent content, bool basic = false)
         {
-            var request = new HttpRequestMessage(method, new Uri(server, path)) { Content = content };
+            var request = new HttpRequestMessage(method, new Uri(_server, path)) { Content = content };
             request.Headers.Authorization = basic
                 ? new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes($"{_clientId}:{_clientSecret}")))
                 : new AuthenticationHeaderValue("Bearer", token?.access_token);

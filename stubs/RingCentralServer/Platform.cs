@@ -118,7 +118,7 @@ namespace RingCentralServer
             app.MapGet(acc + "/extension", (int? page, int? perPage) => Locked(() =>
             {
                 int size = perPage ?? 100, from = ((page ?? 1) - 1) * size;
-                return Results.Json(new { records = Exts.Skip(from).Take(size).Select(ExtJson), paging = new { page, perPage = size, totalElements = Exts.Count } });
+                return Results.Json(new { records = Exts.Skip(from).Take(size).Select(ExtJson) });
             }));
             MapExt(app, "", x => ExtJson(x));
             MapExt(app, "/device", x => new
@@ -135,7 +135,6 @@ namespace RingCentralServer
                     telephonySessionId = s.Id,
                     legs = s.Parties.Where(p => p.Ext == x).Select(p => new
                     {
-                        direction = p.Direction,
                         internalType = p.InternalType,
                         from = new { device = p.Direction == "Outbound" && p.DeviceId != null ? new { id = p.DeviceId } : null },
                         to = new { device = p.Direction == "Inbound" && p.DeviceId != null ? new { id = p.DeviceId } : null }
@@ -175,7 +174,7 @@ namespace RingCentralServer
                 if (caller == null) return Results.BadRequest(new { message = "Unknown extension " + from });
                 var to = Str(body, "to", "phoneNumber");
                 var s = Start(caller, null, "RingOut", to, to);
-                return Results.Json(new { id = s.Id, status = new { callStatus = "InProgress" } });
+                return Results.Json(new { id = s.Id });
             }));
             app.MapDelete(acc + "/telephony/sessions/{s}", (string s) => Locked(() =>
             {
@@ -242,8 +241,7 @@ namespace RingCentralServer
             if (x == null) return Results.BadRequest(new { error = "invalid_grant", error_description = "Invalid credentials" });
             return Results.Json(new
             {
-                access_token = Issue(x, "access", A.TokenLifetime), token_type = "bearer", expires_in = A.TokenLifetime,
-                refresh_token = Issue(x, "refresh", 7 * 24 * 3600), owner_id = x.Id.ToString()
+                access_token = Issue(x, "access", A.TokenLifetime), expires_in = A.TokenLifetime, refresh_token = Issue(x, "refresh", 7 * 24 * 3600)
             });
         }
 
@@ -432,7 +430,7 @@ namespace RingCentralServer
                     };
                     lock (this) Subs.Add(sub);
                     mine.Add(sub);
-                    await Send(sub, new { type = "SubscriptionCreated", requestId = Str(msg, "requestId"), subscriptionId = sub.Id, eventFilters = sub.Filters });
+                    await Send(sub, new { type = "SubscriptionCreated", requestId = Str(msg, "requestId"), subscriptionId = sub.Id });
                 }
             }
             catch (WebSocketException)

@@ -26,12 +26,10 @@ namespace UC.Common.Contacts
         {
             Tel = tel;
             Name = name;
-            Id = id;
         }
 
         public string Tel { get; }
         public string Name { get; }
-        public string Id { get; }
         public InternalContactInfo InternalInfo { get; set; }
 
         public class InternalContactInfo

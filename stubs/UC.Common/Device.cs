@@ -70,11 +70,9 @@ namespace UC.Common.Device
 
         protected DeviceBase(DeviceType type)
         {
-            DeviceType = type;
             CallHub = new CallHub(this);
         }
 
-        public DeviceType DeviceType { get; }
         public DeviceLoadInfo LoadInfo { get; private set; }
         public CallHub CallHub { get; }
         public Contact OwnerContactInt { get; protected set; }

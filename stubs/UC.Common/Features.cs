@@ -165,14 +165,12 @@ namespace UC.Common.Device.Features
     {
         public Peer(IFeature feature, string id, Contact contact, object info, string email)
         {
-            Feature = feature;
             Id = id;
             Contact = contact;
             Info = info;
             Email = email;
         }
 
-        public IFeature Feature { get; }
         public string Id { get; }
         public Contact Contact { get; }
         public object Info { get; set; }
