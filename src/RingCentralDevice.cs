@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -162,7 +163,7 @@ namespace Device.RingCentral
                                              false)
                                     ? CallDirection.Outgoing
                                     : CallDirection.Incoming,
-                                StartTimeUtc = DateTime.Parse(s.startTime),
+                                StartTimeUtc = DateTime.Parse(s.startTime, null, DateTimeStyles.AdjustToUniversal),
                                 IsExternal = true,
                                 CallerContact = Device.CreateContact(new ContactInfo(
                                     s.from.phoneNumber ?? s.from.extensionNumber,
@@ -277,7 +278,7 @@ namespace Device.RingCentral
                 switch (telephonyStatus)
                 {
                     case "CallConnected":
-                        hookState = HookState.Ringing;
+                        hookState = HookState.Off;
                         break;
                     case "Ringing":
                         hookState = HookState.Ringing;
@@ -899,10 +900,10 @@ namespace Device.RingCentral
                         }
                         catch
                         {
-                            // A failed health check only asks for an early keep-alive pass and
-                            // does not drop the connection here; the next pass decides whether to
-                            // rebuild it.
+                            // A failed health check asks for an early keep-alive pass and drops the
+                            // connection below, so that the next pass rebuilds it.
                             ForceKeepAlive();
+                            throw;
                         }
                     }, false);
                 }
@@ -910,8 +911,8 @@ namespace Device.RingCentral
             }
             catch
             {
-                // Any failure in creation or subscription drops the connection and sets the
-                // not-ready state before the exception reaches the keep-alive loop.
+                // Any failure in creation, subscription or the health check drops the connection
+                // and sets the not-ready state before the exception reaches the keep-alive loop.
                 await DropConnection();
                 throw;
             }

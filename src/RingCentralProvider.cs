@@ -144,7 +144,7 @@ namespace Device.RingCentral
 
             // Prefers the first device's first line number, then the contact's business phone,
             // then just "+" and the home calling code, e.g. "+44".
-            var phone = d.Length > 0 ? d[0]?.phoneLines[0]?.phoneInfo?.phoneNumber : null;
+            var phone = d.Length > 0 ? d[0]?.phoneLines.FirstOrDefault()?.phoneInfo?.phoneNumber : null;
             phone = phone ?? account.contact?.businessPhone ?? $"+{homeCountry?.callingCode}";
 
             var up = new UserProfile

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Device.RingCentral;
@@ -180,9 +181,21 @@ namespace Tests
             var call = await Incoming(false);
             await _p.Bob.Hangup(call.HostId);
             await Until(() => Hub(call.HostId) == null);
-            var history = await ((CallHistoryFeature<RingCentralDevice>) _p.Device.GetFeature(FeatureType.CallHistory)).FetchCallHistory();
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo"); // a machine not in UTC
+            TimeZoneInfo.ClearCachedData();
+            CallHistoryItem[] history;
+            try
+            {
+                history = await ((CallHistoryFeature<RingCentralDevice>) _p.Device.GetFeature(FeatureType.CallHistory)).FetchCallHistory();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
             Assert.Contains(history, h => h.Direction == CallDirection.Incoming && !h.IsAnswered && h.CallerContact.Tel == "+16505550112" &&
-                                          h.CalledContact.Tel == "+16505550101" && h.StartTimeUtc > System.DateTime.UtcNow.AddMinutes(-5));
+                                          h.CalledContact.Tel == "+16505550101" && Math.Abs((h.StartTimeUtc - DateTime.UtcNow).TotalMinutes) < 5);
         }
     }
 }

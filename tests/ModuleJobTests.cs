@@ -154,6 +154,13 @@ namespace Tests
             Assert.Equal(CallDirection.Outgoing, bob["DirectionState"]);
             await _p.Bob.Hangup(session);
             await Until(() => (HookState) bob["HookState"] == HookState.On);
+            var tel = (TelephonyFeature<RingCentralDevice>) _p.Device.GetFeature(FeatureType.Telephony);
+            var call = await tel.MakeCallAsync(new PreparedNumber { DialString = "102" }, _p.Profile.DialingEndpoints[0]);
+            await Until(() => _p.Bob.Status(call.HostId) == "Setup");
+            await _p.Bob.Party(call.HostId).Answer().Post(new AnswerTarget { deviceId = "802" });
+            await Until(() => (HookState) bob["HookState"] == HookState.Off); // a connected call is off-hook
+            Assert.Equal(CallDirection.Incoming, bob["DirectionState"]);
+            await _p.Bob.Hangup(call.HostId);
             await _peers.MonitorPeer(peers[2]);
             var carol = ((Bundle) peers[2].Info).Values;
             Assert.Equal((HookState.Busy, Availability.InAMeeting), (carol["HookState"], carol["Availability"]));

@@ -123,7 +123,7 @@ namespace RingCentralServer
             MapExt(app, "", x => ExtJson(x));
             MapExt(app, "/device", x => new
             {
-                records = x.Devices.Select(d => new { id = d.Id, name = d.Name, status = d.Status, phoneLines = new[] { new { phoneInfo = new { phoneNumber = d.PhoneNumber } } } })
+                records = x.Devices.Select(d => new { id = d.Id, name = d.Name, status = d.Status, phoneLines = new[] { d.PhoneNumber }.Where(n => n != null).Select(n => new { phoneInfo = new { phoneNumber = n } }) })
             });
             app.MapGet(acc + "/extension/{e}/profile-image", (HttpContext c, string e) => Locked(() =>
                 Find(c, e)?.Photo is string photo ? Results.Bytes(Convert.FromBase64String(photo), "image/png") : Results.NotFound()));
