@@ -157,7 +157,7 @@ namespace Device.RingCentral
                     return (await o.RestClient.Restapi("v1.0").Account().Extension().CallLog().List(par)).records
                         .Select(s =>
                         {
-                            var xx = new CallHistoryItem(s.id)
+                            var item = new CallHistoryItem(s.id)
                             {
                                 Direction = (s.direction?.Equals("Outbound", StringComparison.OrdinalIgnoreCase) ??
                                              false)
@@ -175,12 +175,12 @@ namespace Device.RingCentral
                             };
                             if (s.duration.HasValue)
                             {
-                                xx.Duration = TimeSpan.FromSeconds(s.duration.Value);
-                                xx.IsAnswered = s.result != "Missed";
-                                xx.IsExternal = true;
+                                item.Duration = TimeSpan.FromSeconds(s.duration.Value);
+                                item.IsAnswered = s.result != "Missed";
+                                item.IsExternal = true;
                             }
 
-                            return xx;
+                            return item;
                         }).ToArray();
                 });
             }
@@ -236,14 +236,14 @@ namespace Device.RingCentral
                         await r.WsExtension.Subscribe(new[] { path },
                             signal => { Device.ParseSubscription(r, signal); });
 
-                        var a = await r.RestClient.Restapi("v1.0")
+                        var presence = await r.RestClient.Restapi("v1.0")
                             .Account("~").Extension(peer.Id).Presence().Get();
 
-                        var b = GetPresenceBundle(a.telephonyStatus, a.meetingStatus, a.userStatus, a.dndStatus,
-                            a.activeCalls);
+                        var bundle = GetPresenceBundle(presence.telephonyStatus, presence.meetingStatus,
+                            presence.userStatus, presence.dndStatus, presence.activeCalls);
 
-                        var mm = GetMonitoredPeerById(peer.Id);
-                        ((Bundle) mm.Info).UpdateFrom(b);
+                        var monitoredPeer = GetMonitoredPeerById(peer.Id);
+                        ((Bundle) monitoredPeer.Info).UpdateFrom(bundle);
                     }
                     catch (RestException)
                     {
@@ -364,12 +364,12 @@ namespace Device.RingCentral
                         page++;
                     }
 
-                    var per = res.Select(s =>
+                    return res.Select(s =>
                     {
                         if (s.extensionNumber == null)
                             return null;
 
-                        var x = new Peer(this, s.id.ToString(),
+                        return new Peer(this, s.id.ToString(),
                             Device.CreateContact(new ContactInfo(s.extensionNumber, s.name, s.id.ToString())
                             {
                                 InternalInfo =
@@ -379,10 +379,7 @@ namespace Device.RingCentral
                                     Email = s.contact.email
                                 }
                             }), null, s.contact.email);
-                        return x;
                     }).Where(w => w != null).ToArray();
-
-                    return per;
                 });
             }
 
@@ -674,9 +671,9 @@ namespace Device.RingCentral
 
                     string endpoint = null;
                     var fromTel = GetTel(body.parties[0]?.from?.phoneNumber);
-                    var fromName = (body.parties[0]?.from?.name);
+                    var fromName = body.parties[0]?.from?.name;
                     var toTel = GetTel(body.parties[0]?.to?.phoneNumber);
-                    var toName = (body.parties[0]?.to?.name);
+                    var toName = body.parties[0]?.to?.name;
 
                     var state = StringToCallStateMap.GetValueOrDefault(body.parties[0].status.code,
                         CallState.Unknown);
@@ -713,9 +710,9 @@ namespace Device.RingCentral
                     {
                         isCallerOwner = false;
                         toTel = GetTel(body.parties[0]?.from?.phoneNumber);
-                        toName = (body.parties[0]?.from?.name);
+                        toName = body.parties[0]?.from?.name;
                         fromTel = GetTel(body.parties[0]?.to?.phoneNumber);
-                        fromName = (body.parties[0]?.to?.name);
+                        fromName = body.parties[0]?.to?.name;
 
                     }
 
@@ -759,7 +756,7 @@ namespace Device.RingCentral
                         },
                     };
 
-                    var call1 = CallHub.UpdateCall(info, UpdateCallAction.Add);
+                    CallHub.UpdateCall(info, UpdateCallAction.Add);
                 }
             }
 
@@ -810,7 +807,7 @@ namespace Device.RingCentral
 
                     return aor;
                 }
-                catch (Exception e) {
+                catch (Exception) {
                     return null;
                 }
             }
@@ -838,12 +835,12 @@ namespace Device.RingCentral
                 }
                 else if (otherstate == CallState.Connected)
                 {
-                    var from = await GetAorFromCall(r, body.telephonySessionId);
+                    var endpoint = await GetAorFromCall(r, body.telephonySessionId);
                     var info = new CallUpdateInfo(body.telephonySessionId, otherstate)
                     {
-                        EndpointReplace = from
+                        EndpointReplace = endpoint
                     };
-                    var call = CallHub.UpdateCall(info, UpdateCallAction.Add);
+                    CallHub.UpdateCall(info, UpdateCallAction.Add);
                 }
             }
 

@@ -92,7 +92,7 @@ namespace Device.RingCentral
                 CreateSipRegistrationResponse sip = null;
                 if (CanCreateSip)
                 {
-                    var ocd = await cl.Restapi().ClientInfo().SipProvision().Post(new CreateSipRegistrationRequest
+                    sip = await cl.Restapi().ClientInfo().SipProvision().Post(new CreateSipRegistrationRequest
                     {
                         device = new DeviceInfoRequest
                         {
@@ -104,10 +104,9 @@ namespace Device.RingCentral
                             new SIPInfoRequest {transport = "UDP"}
                         }
                     });
-                    sip = ocd;
                     // Persist whatever id the service returned, which may differ from the one
                     // requested.
-                    Preferences.Default.SetString("RingCentralLastSipIdString", ocd.device.id);
+                    Preferences.Default.SetString("RingCentralLastSipIdString", sip.device.id);
                 }
 
                 var result = new ExtensionAndDevices
@@ -138,31 +137,30 @@ namespace Device.RingCentral
         public async Task<UserProfile> GetUserProfile(LoginCredentials credentials)
         {
             var o = await GetExtensionAndDeviceInfo(credentials.AccessToken);
-            var account = o.ExtensionInfo;
+            var extension = o.ExtensionInfo;
             var d = o.Devices;
-            var homeCountry = account.regionalSettings?.homeCountry;
+            var homeCountry = extension.regionalSettings?.homeCountry;
 
             // Prefers the first device's first line number, then the contact's business phone,
             // then just "+" and the home calling code, e.g. "+44".
             var phone = d.Length > 0 ? d[0]?.phoneLines.FirstOrDefault()?.phoneInfo?.phoneNumber : null;
-            phone = phone ?? account.contact?.businessPhone ?? $"+{homeCountry?.callingCode}";
+            phone = phone ?? extension.contact?.businessPhone ?? $"+{homeCountry?.callingCode}";
 
-            var up = new UserProfile
+            return new UserProfile
             {
-                UserId = account.contact?.email,
-                Department = account.contact?.department,
-                InternalTel = account.extensionNumber,
+                UserId = extension.contact?.email,
+                Department = extension.contact?.department,
+                InternalTel = extension.extensionNumber,
                 ExternalTel = phone,
-                Email = account.contact?.email,
-                Name = account.name
+                Email = extension.contact?.email,
+                Name = extension.name
             };
-            return up;
         }
 
         public async Task<DeviceProfile[]> GetDeviceProfiles(LoginCredentials credentials)
         {
             var o = await GetExtensionAndDeviceInfo(credentials.AccessToken);
-            var account = o.ExtensionInfo;
+            var extension = o.ExtensionInfo;
             var d = o.Devices;
             var sip = o.Sip;
 
@@ -172,19 +170,19 @@ namespace Device.RingCentral
             var ordinal = 0;
             var list = new List<DeviceProfile>();
 
-            var devices = d
+            var endpoints = d
                 .Where(w => !w.name.IsNullOrEmpty() && string.Equals(w.status, "Online", StringComparison.InvariantCultureIgnoreCase))
                 .ToDictionary(x => x.id, x => new DialingEndpointInfo(x.id, x.id, x.name, DeviceClass.HardPhone, ordinal == 0) {Ordinal = ordinal++});
             // Fixed keys share the dictionary with device ids, so a device whose id equals one of
             // them would make Add throw.
-            if (AddRingCentralDevice) devices.Add(Tag, new DialingEndpointInfo(Tag, Tag, "RingCentral desktop", DeviceClass.SoftPhone) {Ordinal = ordinal++});
+            if (AddRingCentralDevice) endpoints.Add(Tag, new DialingEndpointInfo(Tag, Tag, "RingCentral desktop", DeviceClass.SoftPhone) {Ordinal = ordinal++});
             // Added only when the account has a business phone; the endpoint id embeds the number,
             // so "+15551234567" becomes "RingOut:+15551234567".
-            if (account.contact?.businessPhone != null && AddRingOutDevice) devices.Add(idRingOut, new DialingEndpointInfo($"RingOut:{account.contact?.businessPhone}", account.contact?.businessPhone, $"Ring Out using {account.contact?.businessPhone}", DeviceClass.RingOut) {Ordinal = ordinal++});
+            if (extension.contact?.businessPhone != null && AddRingOutDevice) endpoints.Add(idRingOut, new DialingEndpointInfo($"RingOut:{extension.contact?.businessPhone}", extension.contact?.businessPhone, $"Ring Out using {extension.contact?.businessPhone}", DeviceClass.RingOut) {Ordinal = ordinal++});
             // Always added, even when every branding flag is off, so the profile never has an
             // empty endpoint list. Dials the main number then the extension, e.g. main "+15550100"
             // and extension "101" give "+15550100*101".
-            devices.Add(idRemoteSoftphone, new DialingEndpointInfo($"Remote:{o.AccountInfo.mainNumber}*{account.extensionNumber}", $"{o.AccountInfo.mainNumber}*{account.extensionNumber}", "Remote control mode", DeviceClass.RingOut) { Ordinal = ordinal++ });
+            endpoints.Add(idRemoteSoftphone, new DialingEndpointInfo($"Remote:{o.AccountInfo.mainNumber}*{extension.extensionNumber}", $"{o.AccountInfo.mainNumber}*{extension.extensionNumber}", "Remote control mode", DeviceClass.RingOut) { Ordinal = ordinal++ });
 
             list.Add(new DeviceProfile(Tag)
             {
@@ -192,7 +190,7 @@ namespace Device.RingCentral
                 DeviceType = DeviceType.RingCentral,
                 DeviceClass = DeviceClass.HardPhone,
                 Server = credentials.Server,
-                DialingEndpoints = devices?.Values.ToArray(),
+                DialingEndpoints = endpoints?.Values.ToArray(),
                 PlatformVersion = o.BrandId
             });
 
@@ -218,8 +216,7 @@ namespace Device.RingCentral
                 }.WithAudioInfo().WithNetworkInfo());
             }
 
-            var r = list.ToArray();
-            return r;
+            return list.ToArray();
         }
 
         public Task ChangePassword(LoginCredentials creds, string oldPassword, string newPassword)
