@@ -8,7 +8,7 @@ namespace Tests
 {
     public class CallTests
     {
-        // Job 18: the calls of the device's own hub offer no hold, DTMF or recording, Answer only while ringing,
+        // The calls of the device's own hub offer no hold, DTMF or recording, Answer only while ringing,
         // and an update without state data keeps the party id.
         [Fact]
         public void CallActionsAndPartialUpdate()

@@ -18,12 +18,12 @@ using Brand = UC.Common.Branding.Branding;
 namespace Tests
 {
     [Collection("platform")]
-    public class ModuleJobTests
+    public class ModuleTests
     {
         private readonly PlatformFixture _p;
         private readonly PeerFeature<RingCentralDevice> _peers;
 
-        public ModuleJobTests(PlatformFixture p)
+        public ModuleTests(PlatformFixture p)
         {
             _p = p;
             _peers = (PeerFeature<RingCentralDevice>) p.Device.GetFeature(FeatureType.PeerAvailability);
@@ -35,7 +35,7 @@ namespace Tests
             return new LoginCredentials { Server = _p.Url, AccessToken = new AccessToken(t.access_token, t.refresh_token, TimeSpan.FromHours(1)) };
         }
 
-        [Fact] // job 1
+        [Fact]
         public async Task ProvideCredentials()
         {
             var token = await _p.SignIn();
@@ -47,7 +47,7 @@ namespace Tests
             await _p.SignIn();
         }
 
-        [Theory] // job 2: external tel from the first device's line, else "+" and the calling code
+        [Theory] // external tel from the first device's line, else "+" and the calling code
         [InlineData("alice@example.test", "alice-pw", "101", "+16505550111")]
         [InlineData("dave@example.test", "dave-pw", "104", "+44")]
         public async Task UserProfile(string user, string password, string internalTel, string externalTel)
@@ -56,7 +56,7 @@ namespace Tests
             Assert.Equal((user, user, internalTel, externalTel), (profile.UserId, profile.Email, profile.InternalTel, profile.ExternalTel));
         }
 
-        [Fact] // job 3, with the branding flags and the SIP port rules
+        [Fact] // the branding flags and the SIP port rules
         public async Task DeviceProfiles()
         {
             var profiles = await new RingCentralProvider().GetDeviceProfiles(await Creds());
@@ -75,7 +75,7 @@ namespace Tests
             Assert.Equal(new[] { "801", "Remote:+16505550100*101" }, off.Single().DialingEndpoints.Select(e => e.Id));
         }
 
-        [Fact] // job 4
+        [Fact]
         public async Task RevokeFilterAndHttpLog()
         {
             var creds = await Creds();
@@ -91,7 +91,7 @@ namespace Tests
             Assert.Contains($"ResponseInbound 200 {_p.Url}/restapi/v1.0/account/~ ", log);
         }
 
-        [Fact] // job 5
+        [Fact]
         public async Task ConnectKeepAliveAndUnload()
         {
             var token = await _p.SignIn();
@@ -110,7 +110,7 @@ namespace Tests
             await _p.SignIn();
         }
 
-        [Fact] // job 6: under 900 s of token life left, the token is refreshed and the connection rebuilt
+        [Fact] // under 900 s of token life left, the token is refreshed and the connection rebuilt
         public async Task TokenRefresh()
         {
             var token = await _p.SignIn(899);
@@ -122,7 +122,7 @@ namespace Tests
             await device.Unload(false);
         }
 
-        [Fact] // job 20: extensions without a number are left out
+        [Fact] // extensions without a number are left out
         public async Task Peers()
         {
             var peers = await _peers.FetchPeers();
@@ -131,7 +131,7 @@ namespace Tests
                 (peers[1].Contact.Name, peers[1].Contact.Tel, peers[1].Email, peers[1].Contact.Info.InternalInfo.Department));
         }
 
-        [Fact] // job 21
+        [Fact]
         public async Task Profiles()
         {
             var me = await _peers.FetchMyProfile();
@@ -141,7 +141,7 @@ namespace Tests
             Assert.Equal(("Bob Baker", null), (bob.Fullname, bob.Photo));
         }
 
-        [Fact] // job 22, with the presence mapping: an outbound call rings, do-not-disturb is busy, a meeting shows
+        [Fact] // the presence mapping: an outbound call rings, do-not-disturb is busy, a meeting shows
         public async Task MonitorPeerPresence()
         {
             var peers = await _peers.FetchPeers();

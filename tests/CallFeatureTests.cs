@@ -13,12 +13,12 @@ using static Tests.PlatformFixture;
 namespace Tests
 {
     [Collection("platform")]
-    public class CallJobTests
+    public class CallFeatureTests
     {
         private readonly PlatformFixture _p;
         private readonly TelephonyFeature<RingCentralDevice> _tel;
 
-        public CallJobTests(PlatformFixture p)
+        public CallFeatureTests(PlatformFixture p)
         {
             _p = p;
             _tel = (TelephonyFeature<RingCentralDevice>) p.Device.GetFeature(FeatureType.Telephony);
@@ -56,10 +56,10 @@ namespace Tests
             return call;
         }
 
-        [Fact] // job 7
+        [Fact]
         public async Task CallThroughPhone() => await _p.Bob.Hangup((await Outgoing("801")).HostId);
 
-        [Fact] // job 8
+        [Fact]
         public async Task CallThroughRingOut() => await _p.Bob.Hangup((await Outgoing("RingOut:+16505550101")).HostId);
 
         [Theory] // up to six digits dial an extension, more go out in E.164 of the owner's area
@@ -72,7 +72,7 @@ namespace Tests
             await _tel.Hangup(call);
         }
 
-        [Fact] // job 9: no call kept for a remote-control call, its events dropped until it ends
+        [Fact] // no call kept for a remote-control call, its events dropped until it ends
         public async Task CallInRemoteControlMode()
         {
             Assert.Null(await _tel.MakeCallAsync(Num("102"), Ep("Remote:+16505550100*101")));
@@ -88,14 +88,14 @@ namespace Tests
             await _tel.Hangup(next);
         }
 
-        [Fact] // job 10
+        [Fact]
         public async Task CallThroughDesktopApp()
         {
             var e = await Assert.ThrowsAsync<MakeCallThroughUiException>(() => _tel.MakeCallAsync(Num("102"), Ep("RingCentral")));
             Assert.Equal("rcapp://r/call?number=102", e.Uri);
         }
 
-        [Fact] // job 11
+        [Fact]
         public async Task IncomingCallAnswered()
         {
             var call = await Incoming(false);
@@ -106,7 +106,7 @@ namespace Tests
             await _p.Bob.Hangup(call.HostId);
         }
 
-        [Fact] // job 12
+        [Fact]
         public async Task Hangup()
         {
             var call = await Incoming();
@@ -115,7 +115,7 @@ namespace Tests
             await Until(() => _p.Bob.Status(call.HostId) == "Disconnected");
         }
 
-        [Fact] // job 13
+        [Fact]
         public async Task HoldAndUnhold()
         {
             var call = await Incoming();
@@ -126,7 +126,7 @@ namespace Tests
             await _p.Bob.Hangup(call.HostId);
         }
 
-        [Fact] // job 14
+        [Fact]
         public async Task BlindTransfer()
         {
             var call = await Incoming();
@@ -147,7 +147,7 @@ namespace Tests
             return (held, active);
         }
 
-        [Fact] // job 15
+        [Fact]
         public async Task TransferComplete()
         {
             var (held, active) = await TwoCalls();
@@ -157,7 +157,7 @@ namespace Tests
             await _p.Bob.Hangup(held.HostId);
         }
 
-        [Fact] // job 16
+        [Fact]
         public async Task Conference()
         {
             var (held, active) = await TwoCalls();
@@ -166,7 +166,7 @@ namespace Tests
             await _p.Bob.Hangup(held.HostId);
         }
 
-        [Fact] // job 17: the far end leaving removes a known outgoing call
+        [Fact] // the far end leaving removes a known outgoing call
         public async Task OtherExtensionsEvents()
         {
             var call = await Outgoing("801");
@@ -175,7 +175,7 @@ namespace Tests
             await _p.Bob.Hangup(call.HostId);
         }
 
-        [Fact] // job 19
+        [Fact]
         public async Task CallHistoryWithMissedCall()
         {
             var call = await Incoming(false);
