@@ -39,7 +39,7 @@ namespace RingCentralServer
     public class Platform
     {
         private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { IncludeFields = true };
-        private readonly Account A;
+        private readonly Account AccountInfo;
         private readonly List<Ext> Exts;
         private readonly Dictionary<string, Token> Tokens = new();
         private readonly List<Session> Sessions = new();
@@ -51,8 +51,8 @@ namespace RingCentralServer
 
         private Platform(Data data, int? tokenLifetime)
         {
-            A = data.Account;
-            A.TokenLifetime = tokenLifetime ?? A.TokenLifetime;
+            AccountInfo = data.Account;
+            AccountInfo.TokenLifetime = tokenLifetime ?? AccountInfo.TokenLifetime;
             Exts = data.Extensions;
         }
 
@@ -108,13 +108,13 @@ namespace RingCentralServer
             });
             app.MapPost("/restapi/oauth/wstoken", (HttpContext c) => Locked(() =>
             {
-                var token = Issue(Me(c), "ws", A.TokenLifetime);
-                return Results.Json(new { uri = $"ws://{c.Request.Host}/ws", ws_access_token = token, expires_in = A.TokenLifetime });
+                var token = Issue(Me(c), "ws", AccountInfo.TokenLifetime);
+                return Results.Json(new { uri = $"ws://{c.Request.Host}/ws", ws_access_token = token, expires_in = AccountInfo.TokenLifetime });
             }));
             app.Map("/ws", Socket);
 
             const string acc = "/restapi/v1.0/account/{a}";
-            app.MapGet(acc, () => new { id = A.Id, mainNumber = A.MainNumber, serviceInfo = new { brand = new { id = A.BrandId } } });
+            app.MapGet(acc, () => new { id = AccountInfo.Id, mainNumber = AccountInfo.MainNumber, serviceInfo = new { brand = new { id = AccountInfo.BrandId } } });
             app.MapGet(acc + "/extension", (int? page, int? perPage) => Locked(() =>
             {
                 int size = perPage ?? 100, from = ((page ?? 1) - 1) * size;
@@ -155,7 +155,7 @@ namespace RingCentralServer
                     device = new { id },
                     sipInfo = new[]
                     {
-                        new { username = (x.BusinessPhone ?? x.ExtensionNumber)?.TrimStart('+'), password = "sip-" + id, authorizationId = x.Id.ToString(), domain = A.SipDomain, outboundProxy = A.OutboundProxy }
+                        new { username = (x.BusinessPhone ?? x.ExtensionNumber)?.TrimStart('+'), password = "sip-" + id, authorizationId = x.Id.ToString(), domain = AccountInfo.SipDomain, outboundProxy = AccountInfo.OutboundProxy }
                     }
                 });
             }));
@@ -241,7 +241,7 @@ namespace RingCentralServer
             if (x == null) return Results.BadRequest(new { error = "invalid_grant", error_description = "Invalid credentials" });
             return Results.Json(new
             {
-                access_token = Issue(x, "access", A.TokenLifetime), expires_in = A.TokenLifetime, refresh_token = Issue(x, "refresh", 7 * 24 * 3600)
+                access_token = Issue(x, "access", AccountInfo.TokenLifetime), expires_in = AccountInfo.TokenLifetime, refresh_token = Issue(x, "refresh", 7 * 24 * 3600)
             });
         }
 
@@ -361,7 +361,7 @@ namespace RingCentralServer
         {
             var due = DateTime.UtcNow.AddMilliseconds(150);
             var body = new { telephonySessionId = s.Id, parties = new[] { PartyJson(p) } };
-            var account = $"/restapi/v1.0/account/{A.Id}";
+            var account = $"/restapi/v1.0/account/{AccountInfo.Id}";
             Outbox.Writer.TryWrite((due, account + "/telephony/sessions", body));
             if (p.Ext == null) return;
             Outbox.Writer.TryWrite((due, $"{account}/extension/{p.Ext.Id}/telephony/sessions", body));
@@ -426,7 +426,7 @@ namespace RingCentralServer
                     {
                         Id = NextId("sub-"), Socket = socket, Sending = sending,
                         Filters = msg.GetProperty("eventFilters").EnumerateArray()
-                            .Select(f => f.GetString().Replace("/account/~", "/account/" + A.Id).Replace("/extension/~", "/extension/" + x.Id)).ToArray()
+                            .Select(f => f.GetString().Replace("/account/~", "/account/" + AccountInfo.Id).Replace("/extension/~", "/extension/" + x.Id)).ToArray()
                     };
                     lock (this) Subs.Add(sub);
                     mine.Add(sub);
